@@ -1,0 +1,206 @@
+using System;
+
+
+namespace QuaneLix.LowLevel
+{
+    /// <summary>
+    /// Base for one tag of the container. A tag is an eleven-byte header (type, 24-bit data size,
+    /// 24-bit timestamp, timestamp extension byte, 24-bit stream id) followed by a body that the
+    /// subclass reads and writes.
+    /// </summary>
+    public abstract class FlvTagBase
+    {
+        #region eType
+
+        public enum eType:int
+        {
+            NotSet = 0,
+            ScriptData = 18,
+            Video = 9,
+            Audio = 8
+        }
+
+        #endregion
+
+        //
+        // Member variables:
+        //
+        internal UInt32 m_uiTimestamp;
+        internal UInt32 m_uiStreamId;
+        protected byte[] m_payloadBuffer;
+        internal bool m_bZeroDataSizeTag;
+    
+        //
+        // Accessors:
+        //
+
+        public abstract UInt32 DataSize
+        {
+            get;
+        }
+
+        /// <summary>
+        /// Adds the eleven header bytes. Example: an AAC tag with a 100-byte payload has DataSize
+        /// 102 and TotalSize 113.
+        /// </summary>
+        public UInt32 TotalSize
+        {
+            get { return DataSize + 11; }
+        }
+
+        public UInt32 Timestamp
+        {
+            get { return m_uiTimestamp; }
+        }
+
+        public UInt32 StreamId
+        {
+            get { return m_uiStreamId; }
+        }
+
+        public byte[] Payload
+        {
+            get { return m_payloadBuffer; }
+        }
+
+        //
+        // Construction:
+        //
+        public FlvTagBase()
+        {
+            m_payloadBuffer = null;
+            m_bZeroDataSizeTag = false;
+        }
+
+
+        public virtual bool IsAudio
+        {
+           get { return false; }
+        }
+
+        public virtual bool IsVideo
+        {
+            get { return false; }
+        }
+
+        public virtual bool IsScript
+        {
+            get { return false; }
+        }
+
+        public byte[] ToBuffer()
+        {
+            WrappedByteArray wrappedBuffer = new WrappedByteArray();
+
+            byte bTagType = 0;
+            // If no flag is set, the type byte stays 0. Script is tested first, so a subclass
+            // answering true to several flags is written as the first match.
+            if (IsScript)
+            {
+                bTagType = 18;
+            }
+            else if (IsAudio)
+            {
+                bTagType = 8;
+            }
+            else if (IsVideo)
+            {
+                bTagType = 9;
+            }
+
+            wrappedBuffer.AddByte(bTagType);
+
+            UInt32 uiDataSize = DataSize;
+            // Only the low 24 bits of DataSize are written; the masks drop higher bits and keep
+            // Convert.ToByte from throwing.
+            wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 16) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 8) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 0) & 0x0000FF));
+
+            UInt32 ui_ts = m_uiTimestamp;
+            // The timestamp is cut to 24 bits. Example: 0x01020304 is written as 02 03 04, and the
+            // extension byte below as 00.
+            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 16) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 8) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 0) & 0x0000FF));
+
+            // UPPER-8 bits of the timestamp.
+            wrappedBuffer.AddByte(0);
+
+            // NOTE!!  MUST BE ZERO!!!
+            UInt32 ui_si = m_uiStreamId;
+            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 16) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 8) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 0) & 0x0000FF));
+
+            // Stream data.
+            _writeTagBody(wrappedBuffer);
+
+            return wrappedBuffer.GetTightBuffer(false);
+        }
+
+
+        /// <summary>
+        /// Reads one tag starting at *puiFilePos and advances the caller's position through the
+        /// pointer. An unknown type byte returns null, with the position moved past that one byte
+        /// only.
+        /// </summary>
+        unsafe static public FlvTagBase FactoryConstructor(ForwardFileBuffer ffb, UInt32* puiFilePos)
+        {
+            FlvTagBase tag = null;
+
+            UInt32 uiStartPos = *puiFilePos;
+
+            // Tag[i].TagType
+            byte tagType = ffb.ByteAt(uiStartPos++);
+            *puiFilePos = uiStartPos;
+
+            if (tagType == 8)
+            {
+                tag = new FlvAudioTag();
+            }
+            else if (tagType == 18)
+            {
+                tag = new FlvScriptTag();
+            }
+            else if (tagType == 9)
+            {
+                tag = new FlvVideoTag();
+            }
+
+            if (tag != null)
+            {
+                // Tag[i].Datasize
+                UInt32 uiDataSize = Globals._readUInt24(ffb, *puiFilePos);
+                *puiFilePos += 3;
+
+                // Tag[i].Timestamp
+                UInt32 read_pos = *puiFilePos;
+                tag.m_uiTimestamp = Globals._readUInt24(ffb, read_pos);
+
+                // Tag[i].Timestamp-ex
+                read_pos = *puiFilePos + 3;
+                // The extension byte is read only to step over it, so a timestamp read here never
+                // exceeds 24 bits.
+                byte far_8_bits_of_ACTUAL_4_byte_timestamp_value = ffb.ByteAt(read_pos++);
+                *puiFilePos = read_pos;
+                // Not used.
+
+                // Tag[i].StreamId
+                tag.m_uiStreamId = Globals._readUInt24(ffb, *puiFilePos);
+                *puiFilePos += 3;
+
+                // Tag[i].Body
+                tag._readTagBody(ffb, puiFilePos, uiDataSize);
+            }
+
+            return tag;
+        }
+
+        //
+        // Abstract Methods:
+        //
+        unsafe protected abstract bool _readTagBody(ForwardFileBuffer ffb, UInt32* puiFilePos, UInt32 uiDataSize);
+        protected abstract void _writeTagBody(WrappedByteArray wrappedBuffer);
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
+
+using QuaneLix.LowLevel;
+
+
+namespace QuaneLix
+{
+	/// <summary>
+	/// Collects the chunks of one incoming message until the buffer holds MsgSize bytes.
+	/// </summary>
+	internal class RtmpParserPendingMessage : RtmpMessage, IDisposable
+	{
+		public readonly WrappedByteArray m_buffer;
+
+
+
+		private eMsgType m_MsgType;
+		private uint m_uiMsgSize;
+
+
+
+		public uint MsgSize { get { return m_uiMsgSize; } }
+		public override eMsgType MsgType { get { return m_MsgType; } }
+
+
+
+
+
+		/// <summary>
+		/// A pending message is only assembled and is never serialized, so both return null.
+		/// </summary>
+		public override byte[] ToBuffer( uint uiChunkSize ) { return null; }
+		public override string ToString( eToStringFormat format ) { return null; }
+
+		/// <summary>
+		/// This needs exact equality, so a buffer that grows past MsgSize never reports complete.
+		/// </summary>
+		[return: MarshalAs( UnmanagedType.U1 )]
+		public bool IsComplete() { return m_buffer.GetUsedLength() == m_uiMsgSize; }
+
+		public void Append( WrappedByteArray byteArray, uint uiStart, uint uiCount ) { m_buffer.AddBuffer( byteArray, (int)uiStart, (int)uiCount ); }
+
+
+
+
+
+		public void _Destructor() { }
+
+		[HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose( [MarshalAs( UnmanagedType.U1 )] bool disposing )
+		{
+			// The buffer is freed only through an explicit Dispose, because this class has no
+			// finalizer.
+			if( disposing )
+			{
+				// Free any other managed objects here.
+
+				try { }
+				finally { m_buffer.Dispose(); }
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose( true );
+			GC.SuppressFinalize( this );
+		}
+	}
+}
