@@ -62,6 +62,13 @@ namespace QuaneLix {
         //   P R I V A T E    R O U T I N E S
         //
 
+        /// <summary>
+        /// Returns null when the client is ready, else the reason it is not.
+        /// </summary>
+        private String _Init () {
+            return null;
+        }
+
         private void   _CleanUp () {
 
 

@@ -650,10 +650,10 @@ namespace QuaneLix
                 // C1 is built in the same buffer that held C0. C0 has already been sent, so
                 // overwriting byte 0 with the timestamp does no harm. From byte 8 onward, each
                 // byte holds i mod 255; byte 300 holds 45 and byte 510 holds 0.
-                Utility._writeUInt32(uiStamp, C01, 0, 4, true);
+                Module1._writeUInt32(uiStamp, C01, 0, 4, true);
 
                 // Zeroes
-                Utility._writeUInt32(0, C01, 4, 4, true);
+                Module1._writeUInt32(0, C01, 4, 4, true);
 
                 // Any data
                 for (int i = 8; i < C1S1_LENGTH; i++)

@@ -174,20 +174,20 @@ namespace QuaneLix
 
             // fpad is always sent, unlike the optional properties around it.
             obj.Parameters.Add(new RtmpParameter_Boolean("fpad", bFPad));
-            // A value of None omits the property; any other flags are sent as an AMF number.
-            if (Caps != RtmpConnection.eCaps.None)
+            // A not-specified value omits the property; any other flags are sent as an AMF number.
+            if (Caps != RtmpConnection.eCaps.NotSpecified)
             {
                 obj.Parameters.Add(new RtmpParameter_Number("capabilities", (double)Caps));
             }
-            if(AudioCodecs != RtmpConnection.eAudioCodec.None)
+            if(AudioCodecs != RtmpConnection.eAudioCodec.SUPPORT_SND_NOT_SPECIFIED)
             {
                 obj.Parameters.Add(new RtmpParameter_Number("audioCodecs", (double)AudioCodecs));
             }
-            if (VideoCodecs != RtmpConnection.eVideoCodec.None)
+            if (VideoCodecs != RtmpConnection.eVideoCodec.SUPPORT_VID_NOT_SPECIFIED)
             {
                 obj.Parameters.Add(new RtmpParameter_Number("videoCodecs", (double)VideoCodecs));
             }
-            if (VideoFunction != RtmpConnection.eVideoFunction.None)
+            if (VideoFunction != RtmpConnection.eVideoFunction.SUPPORT_VID_NOT_SPECIFIED)
             {
                 obj.Parameters.Add(new RtmpParameter_Number("videoFunction", (double)VideoFunction));
             }

@@ -21,6 +21,14 @@ namespace QuaneLix
 
 
 
+		public RtmpParserPendingMessage( uint uiAmfStreamId, uint uiTimestamp, eMsgType MsgType, uint uiMsgSize, uint uiMsgTarget )
+			: base( uiAmfStreamId, uiTimestamp, uiMsgTarget )
+		{
+			m_MsgType = MsgType;
+			m_uiMsgSize = uiMsgSize;
+			m_buffer = new WrappedByteArray( (int)uiMsgSize );
+		}
+
 		public uint MsgSize { get { return m_uiMsgSize; } }
 		public override eMsgType MsgType { get { return m_MsgType; } }
 

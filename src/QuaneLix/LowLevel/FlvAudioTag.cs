@@ -87,6 +87,21 @@ namespace QuaneLix.LowLevel
         }
 
 
+        public FlvAudioTag()
+        {
+        }
+
+        /// <summary>
+        /// Builds the tag from the payload of an audio message, which starts with the audio tag
+        /// header.
+        /// </summary>
+        public FlvAudioTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength)
+        {
+            m_uiTimestamp = uiTimestamp;
+            m_uiStreamId = uiStreamId;
+            SetHeaderAndPayload(buffer, iBufferLength);
+        }
+
         public override bool IsAudio
         {
             get { return true; }

@@ -171,12 +171,12 @@ namespace QuaneLix.LowLevel
             if (tag != null)
             {
                 // Tag[i].Datasize
-                UInt32 uiDataSize = Globals._readUInt24(ffb, *puiFilePos);
+                UInt32 uiDataSize = Module1._readUInt24(ffb, *puiFilePos);
                 *puiFilePos += 3;
 
                 // Tag[i].Timestamp
                 UInt32 read_pos = *puiFilePos;
-                tag.m_uiTimestamp = Globals._readUInt24(ffb, read_pos);
+                tag.m_uiTimestamp = Module1._readUInt24(ffb, read_pos);
 
                 // Tag[i].Timestamp-ex
                 read_pos = *puiFilePos + 3;
@@ -187,7 +187,7 @@ namespace QuaneLix.LowLevel
                 // Not used.
 
                 // Tag[i].StreamId
-                tag.m_uiStreamId = Globals._readUInt24(ffb, *puiFilePos);
+                tag.m_uiStreamId = Module1._readUInt24(ffb, *puiFilePos);
                 *puiFilePos += 3;
 
                 // Tag[i].Body

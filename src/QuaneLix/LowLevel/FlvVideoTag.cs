@@ -57,6 +57,27 @@ namespace QuaneLix.LowLevel
 
         //----------------------------------------
         
+        #region Constructors
+
+        public FlvVideoTag()
+        {
+        }
+
+        /// <summary>
+        /// Builds the tag from the payload of a video message, which starts with the video tag
+        /// header.
+        /// </summary>
+        public FlvVideoTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength)
+        {
+            m_uiTimestamp = uiTimestamp;
+            m_uiStreamId = uiStreamId;
+            SetHeaderAndPayload(buffer, iBufferLength);
+        }
+
+        #endregion
+
+        //----------------------------------------
+
         #region Properties
 
         public bool IsKeyframe
