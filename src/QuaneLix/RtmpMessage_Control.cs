@@ -233,7 +233,7 @@ namespace QuaneLix
                     m_responseBuffer = Module1._resizeByteArray(m_responseBuffer, expectedDataSize);
 
                     // read 42 bytes
-                    buffer.GetBytesAt(m_responseBuffer, 0, expectedDataSize);
+                    buffer.GetBytesAt(m_responseBuffer, 2, expectedDataSize);
                     break;
 
                 case (uint)eControlCode.STREAM_BUFFER_EMPTY:
