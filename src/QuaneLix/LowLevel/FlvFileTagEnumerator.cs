@@ -48,6 +48,21 @@ namespace QuaneLix.LowLevel
         }
 
         /// <summary>
+        /// Reads the tag at the next position, then steps over the 4-byte previous-tag size that
+        /// follows it. False at the end of the file, or where no tag can be read.
+        /// </summary>
+        unsafe public virtual bool MoveNext()
+        {
+            uint uiPos = m_uiNextTagPosition;
+            if (uiPos >= m_flvFile.GetLength())
+                return false;
+
+            m_currentTag = m_flvFile._readTagAtLocation(&uiPos);
+            m_uiNextTagPosition = uiPos + 4;
+            return (m_currentTag != null);
+        }
+
+        /// <summary>
         /// Sets the enumerator to its initial position, which is before the first element in the collection.
         /// </summary>
         public virtual void Reset()

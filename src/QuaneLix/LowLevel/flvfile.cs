@@ -156,6 +156,73 @@ namespace QuaneLix.LowLevel
             m_uiDataOffset = (uint)m_ffb.ReadInt32(8, false); // should be 9
             return true;
         }
+        /// <summary>
+        /// Reads every tag after the header, each followed by its 4-byte previous-tag size, and
+        /// keeps the largest timestamp as the duration. False when a tag cannot be read whole.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        unsafe private bool _walkTags()
+        {
+            uint uiPos = _calcPositionOfFirstTag();
+            long lLength = m_ffb.GetLength();
+            try
+            {
+                while (uiPos < lLength)
+                {
+                    uint uiTagStart = uiPos;
+                    FlvTagBase tag = _readTagAtLocation(&uiPos);
+
+                    // A body read short, or a type that is not known, leaves the position
+                    // somewhere else than the end that the tag header announced.
+                    if (tag == null || uiPos != uiTagStart + tag.TotalSize || uiPos + 4 > lLength)
+                        return false;
+
+                    m_uiDuration_ms = Math.Max(m_uiDuration_ms, tag.m_uiTimestamp);
+                    uiPos += 4;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Sets a number, found by its exact label at any depth, in the first tag when that is a
+        /// script tag (onMetaData), and writes the tag's body back in place. Nothing changes when
+        /// the tag holds no such number.
+        /// </summary>
+        unsafe public void SetScriptParameter(string strName, double dblValue)
+        {
+            Monitor.Enter(m_oLock);
+            try
+            {
+                uint uiPos = _calcPositionOfFirstTag();
+                FlvScriptTag tag = _readTagAtLocation(&uiPos) as FlvScriptTag;
+                if (tag != null)
+                {
+                    RtmpParameterList paramList = tag.GetParameters();
+                    foreach (RtmpParameter param in paramList.FindAllByLabelPrefix(strName, true))
+                    {
+                        if (param.Label == strName && param.AmfDataType == RtmpParameter.eAmfDataType.Number)
+                        {
+                            ((RtmpParameter_Number)param).Data = dblValue;
+
+                            // A number keeps its 8 bytes, so the body keeps its size.
+                            byte[] body = paramList.ToBuffer();
+                            m_ffb.WriteAt(uiPos - body.Length, body);
+                            break;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_oLock);
+            }
+        }
+
         internal void _addFlvTag(FlvTagBase tag)
         {
             // The whole append runs under the lock. This keeps each tag's bytes and its trailing
