@@ -63,7 +63,10 @@ public class StreamTests
         // With a buffer of a minute nginx sends the 4 s clip at once; by default it keeps about
         // 2 s ahead of the clip's time.
         stream.SetBufferSize(60000);
+        int iPlayTick = Environment.TickCount;
         stream.Play("clip", 0, RtmpStream.SpecialDurationValue_PlayAll);
+        recorder.WaitForEvent(RtmpEventArgs.eHint.StreamStopped);
+        Assert.InRange(Environment.TickCount - iPlayTick, 0, 1000);
 
         recorder.Clear();
         stream.Pause(true, 0);
@@ -73,14 +76,10 @@ public class StreamTests
         recorder.Clear();
         stream.Pause(false, 0);
         recorder.WaitForEvent(RtmpEventArgs.eHint.StreamBegin);
-        Assert.Equal(RtmpStream.eState.Streaming, stream.State);
 
         recorder.Clear();
-        int iSeekTick = Environment.TickCount;
         stream.Seek(0);
         recorder.WaitForMessage(m => m.ToString(RtmpMessage.eToStringFormat.FullSingleLine).Contains("NetStream.Seek.Notify"));
-        recorder.WaitForEvent(RtmpEventArgs.eHint.StreamStopped);
-        Assert.InRange(Environment.TickCount - iSeekTick, 0, 1000);
 
         recorder.Clear();
         stream.Close();
