@@ -543,13 +543,13 @@ namespace QuaneLix
 
         private void _CleanUpSocket()
         {
-            // The null check means a second call, from the worker's exit path or from _CleanUp,
-            // does nothing and raises no second ConnectionClosed event.
-            if (m_socket != null)
+            // The worker's exit path and _CleanUp can run this at the same time. Only the call that
+            // swaps the socket out shuts it down and raises ConnectionClosed; any other does nothing.
+            Socket socket = Interlocked.Exchange(ref m_socket, null);
+            if (socket != null)
             {
-                m_socket.Shutdown(SocketShutdown.Both);
-                m_socket.Close();
-                m_socket = null;
+                socket.Shutdown(SocketShutdown.Both);
+                socket.Close();
                 if (m_rtmpClient.EventsEnabled)
                 {
                     // fire off event
@@ -587,8 +587,9 @@ namespace QuaneLix
             string strError = null;
 
             // A tripped parser is checked before a lost socket, so its message is reported even
-            // though the worker then clears the socket as well.
-            if (m_parser.TrippedError != null)
+            // though the worker then clears the socket as well. Close drops the parser, and then
+            // the lost socket is the reason.
+            if (m_parser != null && m_parser.TrippedError != null)
             {
                 strError = string.Format("The socket data parser has tripped.  {0}", m_parser.TrippedError);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using QuaneLix;
 using Xunit;
@@ -96,6 +97,35 @@ public class StreamTests
         client.Dispose();
         Assert.Equal(new[] { RtmpEventArgs.eHint.StreamClosed, RtmpEventArgs.eHint.ConnectionClosed }, recorder.Events.Select(e => e.Hint).ToArray());
         Assert.Equal(RtmpStream.eState.Closed, open.State);
+    }
+
+    [Fact]
+    public void ClosingAtOnceRaisesConnectionClosedOnceEach()
+    {
+        Recorder recorder = new Recorder();
+        RtmpClient client = new RtmpClient(null);
+        client.StatusChanged += recorder.OnEvent;
+        // The test host keeps running when a worker thread dies; a program would not.
+        int iUnhandled = 0;
+        UnhandledExceptionEventHandler onUnhandled = (sender, e) => Interlocked.Increment(ref iUnhandled);
+        AppDomain.CurrentDomain.UnhandledException += onUnhandled;
+
+        // Close and the worker woken by it both reach the socket's clean-up.
+        for (int i = 0; i < 10; i++)
+        {
+            RtmpConnection conn = m_nginx.Connect(client, RtmpConnection.eBehaviourFlags.Default);
+            conn.Close();
+            Assert.Equal("Socket connection has been lost.", conn.IsValid());
+        }
+        for (int i = 0; i < 3; i++)
+            m_nginx.Connect(client, RtmpConnection.eBehaviourFlags.Default);
+        client.Dispose();
+
+        // A second event from a worker would come just after.
+        Thread.Sleep(500);
+        AppDomain.CurrentDomain.UnhandledException -= onUnhandled;
+        Assert.Equal(0, iUnhandled);
+        Assert.Equal(13, recorder.Events.Count(e => e.Hint == RtmpEventArgs.eHint.ConnectionClosed));
     }
 
     [Fact]
