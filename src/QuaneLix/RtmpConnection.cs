@@ -269,6 +269,11 @@ namespace QuaneLix
         /// The size of C1, S1 and S2.
         /// </summary>
         static uint C1S1_LENGTH = 1536;
+        /// <summary>
+        /// The chunk size of every message this client sends. The client never announces another,
+        /// so the server's SetChunkSize changes only how the server's own messages are read.
+        /// </summary>
+        static uint CLIENT_CHUNK_SIZE = 128;
 
         /// <summary>
         /// Called on the worker thread, with the stream already in Streaming state and already in
@@ -397,8 +402,8 @@ namespace QuaneLix
             m_uiTick = 0;
             m_uiWindowSizeBytes = 0;
 
-            // Starts at 128 until the server sends SetChunkSize. The same field sets the chunk
-            // size used when serialising outgoing messages in SendMessage.
+            // Starts at 128 until the server sends SetChunkSize. It is the size of the server's
+            // chunks only; SendMessage chunks at CLIENT_CHUNK_SIZE.
             m_uiChunkSize = 128; // dflt RTMP spec initial value
             // AMF stream ids cycle from 8 to 27. See GetNextAmfStreamId.
             m_uiNextAmfStreamId = 8;
@@ -420,18 +425,29 @@ namespace QuaneLix
 
             m_uiBWCheckCounter = 0x00;
 
-            string strError = _connectSocket(strServer, uiPort);
-
-            if (strError == null)
+            string strError;
+            try
             {
-                // This runs before the handshake, so any bytes already queued on a fresh
-                // connection cannot be mistaken for S0 or S1.
-                Utility._flushSocket(m_socket); // incase got eg policy error, as we dont inspect the connect response yet
+                strError = _connectSocket(strServer, uiPort);
 
-                if ((BehaviourFlags & eBehaviourFlags.DoNotSendHandshake) != eBehaviourFlags.DoNotSendHandshake)
+                if (strError == null)
                 {
-                    strError = _handshake();
+                    // This runs before the handshake, so any bytes already queued on a fresh
+                    // connection cannot be mistaken for S0 or S1.
+                    Utility._flushSocket(m_socket); // incase got eg policy error, as we dont inspect the connect response yet
+
+                    if ((BehaviourFlags & eBehaviourFlags.DoNotSendHandshake) != eBehaviourFlags.DoNotSendHandshake)
+                    {
+                        strError = _handshake();
+                    }
                 }
+            }
+            catch
+            {
+                // A connect or handshake that throws releases the socket too, and its exception
+                // leaves as is.
+                _CleanUp();
+                throw;
             }
 
             // The worker starts only after the handshake, because it calls Receive on the same
@@ -548,7 +564,14 @@ namespace QuaneLix
             Socket socket = Interlocked.Exchange(ref m_socket, null);
             if (socket != null)
             {
-                socket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    socket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException)
+                {
+                    // a socket that the peer has reset is no longer connected
+                }
                 socket.Close();
                 if (m_rtmpClient.EventsEnabled)
                 {
@@ -951,12 +974,11 @@ namespace QuaneLix
                                             }
                                             else if (message.IsSetChunkSize)
                                             {
-                                                // need to do this to receive or send further messages as server/client may now
+                                                // need to do this to receive further messages as the server may now
                                                 // have changed chunk sizes for future message payloads
                                                 RtmpMessage_SetChunkSize msgChunkSize = (RtmpMessage_SetChunkSize)message;
-                                                // This updates the one chunk size field, so every
-                                                // later outgoing message is split at the size the
-                                                // server announced.
+                                                // Outgoing messages keep CLIENT_CHUNK_SIZE, as the
+                                                // size announced applies to the server's messages.
                                                 m_uiChunkSize = msgChunkSize.Value;
                                             }
                                             else if (message.IsControl)
@@ -1180,10 +1202,21 @@ namespace QuaneLix
                     Socket(ep.AddressFamily,
                     SocketType.Stream,
                     ProtocolType.Tcp);
-                // Socket.Connect throws when an address refuses the connection, and that exception
-                // leaves the constructor as is. Only a connect that returns without throwing and
-                // reports Connected ends the search.
-                socket.Connect(ep);
+                // Socket.Connect throws when an address refuses the connection. That socket is
+                // closed and the next address tried; the last address's exception leaves the
+                // constructor as is. Only a connect that returns without throwing and reports
+                // Connected ends the search.
+                try
+                {
+                    socket.Connect(ep);
+                }
+                catch (SocketException)
+                {
+                    socket.Close();
+                    if (i == ipAddresses.Length - 1)
+                        throw;
+                    continue;
+                }
                 if (socket.Connected == true)
                 {
                     // good, bail out
@@ -1304,23 +1337,27 @@ namespace QuaneLix
             byte[] msgToSend;
 
             // The socket object is the lock, so the worker's automatic replies and sends from
-            // caller threads never interleave their chunks.
-            System.Threading.Monitor.Enter(m_socket);
-
-            // The connection is checked before the send and again after it, so a failure during
-            // the send is reported by this call.
-            strError = IsValid();
-
-            if (strError == null)
+            // caller threads never interleave their chunks. It is read once, as the worker may
+            // clear m_socket meanwhile, and unlocked whatever the send throws.
+            Socket socket = m_socket;
+            System.Threading.Monitor.Enter(socket);
+            try
             {
-                // The message is chunked with the chunk size current at send time, which the
-                // worker may have changed since the message was built.
-                msgToSend = msg.ToBuffer(m_uiChunkSize);
-                m_socket.Send(msgToSend, msgToSend.Length, SocketFlags.None);
-            }
+                // The connection is checked before the send and again after it, so a failure during
+                // the send is reported by this call.
+                strError = IsValid();
 
-            // unlock stream
-            System.Threading.Monitor.Exit(m_socket);
+                if (strError == null)
+                {
+                    msgToSend = msg.ToBuffer(CLIENT_CHUNK_SIZE);
+                    socket.Send(msgToSend, msgToSend.Length, SocketFlags.None);
+                }
+            }
+            finally
+            {
+                // unlock stream
+                System.Threading.Monitor.Exit(socket);
+            }
             
             if (strError == null)
             {

@@ -70,12 +70,29 @@ public class ConnectionTests
     }
 
     [Fact]
+    public void AResetFromThePeerClosesTheConnection()
+    {
+        Recorder recorder = new Recorder();
+        using (ScriptedPeer peer = new ScriptedPeer())
+        using (RtmpClient client = new RtmpClient(null))
+        {
+            client.StatusChanged += recorder.OnEvent;
+            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.Default);
+            peer.Reset();
+            recorder.WaitForEvent(RtmpEventArgs.eHint.ConnectionClosed);
+            Assert.Equal("Socket connection has been lost.", conn.IsValid());
+        }
+    }
+
+    [Fact]
     public void WithoutHandshakeTheWorkerReadsAtOnce()
     {
         using (ScriptedPeer peer = new ScriptedPeer())
         using (RtmpClient client = new RtmpClient(null))
         {
-            peer.Connect(client, RtmpConnection.eBehaviourFlags.DoNotSendHandshake | RtmpConnection.eBehaviourFlags.AutoPingPong);
+            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.DoNotSendHandshake | RtmpConnection.eBehaviourFlags.AutoPingPong);
+            // A send that fails leaves the socket free for the worker's pong.
+            Assert.Throws<ArgumentNullException>(() => conn.SendMessage(RtmpMessage_CommandAmf0.Build_NetStream_GetStreamLength(conn, null)));
             peer.Send(new RtmpMessage_Control(2, 0, 0) { ControlCode = RtmpMessage_Control.eControlCode.PING_REQUEST, PingTime = 4242 });
 
             // The first bytes from the client are its pong, not C0.

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -36,6 +37,12 @@ public class StreamTests
             // nginx plays one stream a connection.
             RtmpStream missing = m_nginx.Connect(client, RtmpConnection.eBehaviourFlags.Default).CreateStream();
             Assert.Contains("Stream not found", Assert.Throws<ApplicationException>(() => missing.Play("nosuch", 0, -1)).Message);
+
+            // A play command longer than 128 bytes goes out in chunks of the client's size, not
+            // of the 4096 that nginx announced for its own messages.
+            string strLong = new string('x', 150);
+            File.Copy(m_nginx.ClipPath, Path.Combine(Path.GetDirectoryName(m_nginx.ClipPath), strLong + ".flv"), true);
+            m_nginx.Connect(client, RtmpConnection.eBehaviourFlags.Default).CreateStream().Play(strLong, 0, -1);
         }
 
         Assert.Equal(Enumerable.Range(0, 100).Select(i => TestMedia.AudioPayload(i)),

@@ -131,6 +131,15 @@ sealed class ScriptedPeer : IDisposable
         return request;
     }
 
+    /// <summary>
+    /// Drops the connection with a reset instead of a close.
+    /// </summary>
+    public void Reset()
+    {
+        m_socket.LingerState = new LingerOption(true, 0);
+        m_socket.Close();
+    }
+
     public void Dispose()
     {
         if (m_socket != null)
