@@ -527,13 +527,15 @@ namespace QuaneLix
             {
                 m_killEvent.Set();
 
-                // Join is used only when the thread reports Running. Any other state skips the
-                // wait and drops the reference.
-                if (m_workerThread.ThreadState == ThreadState.Running)
+                // The worker is joined whatever it is doing, so the parser and filter are not
+                // dropped under it; only a Close from its own thread (an event handler) goes on.
+                if (m_workerThread != Thread.CurrentThread)
                     m_workerThread.Join(); // wait for thread to be done
 
                 m_workerThread = null;
             }
+
+            m_killEvent.Close();
 
             if (m_msgFilter is IDisposable)
             {
@@ -552,7 +554,7 @@ namespace QuaneLix
             // Chunk size, transaction id and clock go back to their values from before the
             // handshake. The stream list is emptied without sending deleteStream.
             m_uiChunkSize = 128; // reset handshake default
-            m_Streams.Clear();
+            lock (m_Streams) m_Streams.Clear();
             m_uiNextTransactionId = 0x02;
             m_uiTick = 0; // reset clock
         }
@@ -584,10 +586,12 @@ namespace QuaneLix
 
         public void Close()
         {
-            // close all streams
-            for (int i = 0; i < m_Streams.Count; i++)
+            // close all streams; DeleteStream takes each out of the list, so a copy is walked
+            RtmpStream[] streams;
+            lock (m_Streams) streams = m_Streams.ToArray();
+            for (int i = 0; i < streams.Length; i++)
             {
-                RtmpStream stream = m_Streams[i];
+                RtmpStream stream = streams[i];
 
                 // deleteStream goes only to streams that are not yet closed, and only while the
                 // connection is still valid. Once IsValid fails, the remaining streams are just
@@ -910,15 +914,18 @@ namespace QuaneLix
                                                 }
                                             }
 
-                                            // get stream we should relay message through
-                                            for (int iStream = 0; iStream < m_Streams.Count; iStream++)
+                                            // get stream we should relay message through; callers change the list meanwhile
+                                            lock (m_Streams)
                                             {
-                                                // Only streams that are not closed can receive
-                                                // messages, and the first one matching the id wins.
-                                                if ((m_Streams[iStream].StreamId == uiStreamId) && (m_Streams[iStream].State != RtmpStream.eState.Closed))
+                                                for (int iStream = 0; iStream < m_Streams.Count; iStream++)
                                                 {
-                                                    stream = m_Streams[iStream];
-                                                    break;
+                                                    // Only streams that are not closed can receive
+                                                    // messages, and the first one matching the id wins.
+                                                    if ((m_Streams[iStream].StreamId == uiStreamId) && (m_Streams[iStream].State != RtmpStream.eState.Closed))
+                                                    {
+                                                        stream = m_Streams[iStream];
+                                                        break;
+                                                    }
                                                 }
                                             }
 
@@ -1014,7 +1021,7 @@ namespace QuaneLix
                                                         // registered. Passing null to
                                                         // RegisterAutomaticStreamMountingCallback turns this
                                                         // off.
-                                                        m_Streams.Add(autoStream);
+                                                        lock (m_Streams) m_Streams.Add(autoStream);
                                                         m_fnAutoMountCallback(autoStream, m_oAutoMountCallbackParam);
                                                     }
                                                 }
@@ -1154,11 +1161,14 @@ namespace QuaneLix
                 }
 
                 // close streams as they're not accepting messages
-                for (i = 0; i < m_Streams.Count; i++)
+                lock (m_Streams)
                 {
-                    // Every stream is marked closed before the socket is released. Streams stay in
-                    // the list, so MountStream will still reject their ids.
-                    m_Streams[i].SetState(RtmpStream.eState.Closed);
+                    for (i = 0; i < m_Streams.Count; i++)
+                    {
+                        // Every stream is marked closed before the socket is released. Streams stay in
+                        // the list, so MountStream will still reject their ids.
+                        m_Streams[i].SetState(RtmpStream.eState.Closed);
+                    }
                 }
 
                 _CleanUpSocket();
@@ -1551,7 +1561,7 @@ namespace QuaneLix
                         stream = new RtmpStream(this, uiIStreamId);
 
                         // Add to our collection of open/live streams
-                        m_Streams.Add(stream);
+                        lock (m_Streams) m_Streams.Add(stream);
                     }
                     else if (string.Compare(res, RtmpMessage.CommandResult_Error, false) == 0)
                     {
@@ -1608,22 +1618,25 @@ namespace QuaneLix
 
             try
             {
-                for (int i = 0; i < m_Streams.Count; i++)
+                lock (m_Streams)
                 {
-                    // Any entry with the same id blocks the mount, including streams already
-                    // marked closed.
-                    if (m_Streams[i].StreamId == (uint)iStreamId)
+                    for (int i = 0; i < m_Streams.Count; i++)
                     {
-                        strError = string.Format("Stream with Id {0} is already created or mounted.", iStreamId);
-                        break;
+                        // Any entry with the same id blocks the mount, including streams already
+                        // marked closed.
+                        if (m_Streams[i].StreamId == (uint)iStreamId)
+                        {
+                            strError = string.Format("Stream with Id {0} is already created or mounted.", iStreamId);
+                            break;
+                        }
                     }
-                }
 
-                if (strError == null)
-                {
-                    stream = new RtmpStream(this, (uint)iStreamId);
-                    stream.State = RtmpStream.eState.Streaming;
-                    m_Streams.Add(stream);
+                    if (strError == null)
+                    {
+                        stream = new RtmpStream(this, (uint)iStreamId);
+                        stream.State = RtmpStream.eState.Streaming;
+                        m_Streams.Add(stream);
+                    }
                 }
             }
             catch (Exception ex)
@@ -1855,7 +1868,7 @@ namespace QuaneLix
 
                     // It is removed only after the closed event, so handlers still see the stream
                     // in its closed state.
-                    m_Streams.Remove(stream);
+                    lock (m_Streams) m_Streams.Remove(stream);
                 }
                 catch (Exception ex)
                 {

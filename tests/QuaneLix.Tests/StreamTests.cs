@@ -136,6 +136,30 @@ public class StreamTests
     }
 
     [Fact]
+    public void CloseWaitsForTheWorkerUnlessItRunsOnIt()
+    {
+        using (ScriptedPeer peer = new ScriptedPeer())
+        using (RtmpClient client = new RtmpClient(null))
+        {
+            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.AutoPingPong);
+            ManualResetEvent entered = new ManualResetEvent(false);
+            bool bReturned = false;
+            conn.MountStream(1).RegisterForPreProcessing((m, o) => { entered.Set(); Thread.Sleep(500); bReturned = true; }, null, RtmpStream.eCallbackFilterFlags.All);
+            peer.Send(new RtmpMessage_Control(2, 0, 0) { ControlCode = RtmpMessage_Control.eControlCode.STREAM_EOF, StreamId = 1 });
+            Assert.True(entered.WaitOne(10000));
+            conn.Close();
+            Assert.True(bReturned);
+
+            // A handler on the worker's thread closes its own connection.
+            ManualResetEvent closed = new ManualResetEvent(false);
+            conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.AutoPingPong);
+            client.StatusChanged += (sender, e) => { if (e.Hint == RtmpEventArgs.eHint.PingsExchanged) { conn.Close(); closed.Set(); } };
+            peer.Send(new RtmpMessage_Control(2, 0, 0) { ControlCode = RtmpMessage_Control.eControlCode.PING_REQUEST, PingTime = 1 });
+            Assert.True(closed.WaitOne(5000));
+        }
+    }
+
+    [Fact]
     public void MountedStreamsAndSubscribeWorkWithAScriptedPeer()
     {
         Recorder recorder = new Recorder();
@@ -162,6 +186,30 @@ public class StreamTests
             Task<RtmpParameterList> reply = Task.Run(() => peer.Reply("_result"));
             mounted.Subscribe("clip", true);
             Assert.Equal("clip", ((RtmpParameter_String)reply.Result[3]).Data);
+        }
+    }
+
+    [Fact]
+    public void StreamsComeAndGoWhileTheWorkerRoutesMessages()
+    {
+        using (ScriptedPeer peer = new ScriptedPeer())
+        using (RtmpClient client = new RtmpClient(null))
+        {
+            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.Default);
+            // The worker looks up stream 5 among all the others for each message.
+            RtmpMessage_AudioData audio = new RtmpMessage_AudioData(4, 0, 5);
+            audio.SetData(new byte[] { 0x2F, 1 }, 0, 2);
+            byte[] flood = TestMedia.Concat(Enumerable.Repeat(audio.ToBuffer(128), 1000).ToArray());
+            ManualResetEvent done = new ManualResetEvent(false);
+            Task send = Task.Run(() => { while (!done.WaitOne(0)) peer.Send(flood); });
+            for (int k = 0; k < 10 && conn.IsValid() == null; k++)
+            {
+                foreach (RtmpStream stream in Enumerable.Range(100, 100).Select(i => conn.MountStream(i)).ToArray())
+                    stream.Close();
+            }
+            done.Set();
+            send.Wait();
+            Assert.Null(conn.IsValid());
         }
     }
 }
