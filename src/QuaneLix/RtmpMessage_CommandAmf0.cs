@@ -341,11 +341,11 @@ namespace QuaneLix
             // in the message.
             if(bSubscribe)
             {
-                msg.Parameters.Add(new RtmpParameter_String(null, "FBSubscribe"));
+                msg.Parameters.Add(new RtmpParameter_String(null, "FCSubscribe"));
             }
             else
             {
-                msg.Parameters.Add(new RtmpParameter_String(null, "FBUnsubscribe"));
+                msg.Parameters.Add(new RtmpParameter_String(null, "FCUnsubscribe"));
             }
             
             msg.Parameters.Add(new RtmpParameter_Number(null, conn.GetNextTransactionId()));

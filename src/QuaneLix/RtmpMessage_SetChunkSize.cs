@@ -66,8 +66,9 @@ namespace QuaneLix
          */
         internal static RtmpMessage_SetChunkSize Build(RtmpConnection conn, uint uiValue)
         {
+            // Like the other protocol control messages, it goes on AMF stream id 2.
             RtmpMessage_SetChunkSize msg = new RtmpMessage_SetChunkSize(
-                conn.GetNextAmfStreamId(),
+                2,
                 conn.Timestamp,
                 0);
 

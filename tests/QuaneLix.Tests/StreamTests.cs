@@ -185,6 +185,7 @@ public class StreamTests
 
             Task<RtmpParameterList> reply = Task.Run(() => peer.Reply("_result"));
             mounted.Subscribe("clip", true);
+            Assert.Equal("FCSubscribe", ((RtmpParameter_String)reply.Result[0]).Data);
             Assert.Equal("clip", ((RtmpParameter_String)reply.Result[3]).Data);
         }
     }
