@@ -19,10 +19,13 @@ public class StreamedMP3Utils
         WrappedByteArray bufferReturn = new WrappedByteArray(0x400 * 10);
         
 
-        ForwardFileBuffer bufferFile = new ForwardFileBuffer(strSourceFilepath, true, false);
-        FileStream outFile = new FileStream(strTargetFilepath, FileMode.Create, FileAccess.Write);
+        ForwardFileBuffer bufferFile = null;
+        FileStream outFile = null;
         try
         {
+            bufferFile = new ForwardFileBuffer(strSourceFilepath, true, false);
+            outFile = new FileStream(strTargetFilepath, FileMode.Create, FileAccess.Write);
+
             // The header goes out before any frame, so even a failed run leaves a file that holds
             // the header.
             Module1._WriteMP3Header(outFile);

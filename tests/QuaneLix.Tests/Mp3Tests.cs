@@ -37,5 +37,10 @@ public class Mp3Tests
 
         byte[] payload = TestMedia.Concat(new byte[] { 0x2F }, TestMedia.Frame128);
         Assert.Equal("Space between frames is suspiciously large.  Is this MP3 data?", _rebuild(TestMedia.Concat(payload, new byte[5000], payload), out mp3));
+
+        // A target that cannot be created is an error text too.
+        string strCapture = TestMedia.TempPath(".capture");
+        File.WriteAllBytes(strCapture, payload);
+        Assert.NotNull(RtmpClient.RebuildMP3File(strCapture, Path.Combine(TestMedia.TempPath(""), "x.mp3")));
     }
 }
