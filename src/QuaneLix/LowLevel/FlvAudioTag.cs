@@ -164,7 +164,7 @@ namespace QuaneLix.LowLevel
                 if (m_soundFormat == eSoundFormat.AAC)
                 {
                     // Shouldn't be any other setting, then what is actually required by AAC.
-                    if (m_soundRate != eSoundRate._44kH && m_soundType != eSoundType.Stereo)
+                    if (m_soundRate != eSoundRate._44kH || m_soundType != eSoundType.Stereo)
                     {
                         bContinue = false;
                     }

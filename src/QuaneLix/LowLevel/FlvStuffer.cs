@@ -30,7 +30,7 @@ namespace QuaneLix.LowLevel
         }
         ~FlvStuffer()
         {
-            _cleanUp();
+            Dispose(false);
         }
         private void _cleanUp()
         {
@@ -118,7 +118,7 @@ namespace QuaneLix.LowLevel
             }
             else
             {
-                _cleanUp();
+                // The finalizer leaves the file alone: it may already be finalized itself.
             }
         }
         public void Dispose()

@@ -118,14 +118,14 @@ namespace QuaneLix.LowLevel
             wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 0) & 0x0000FF));
 
             UInt32 ui_ts = m_uiTimestamp;
-            // The timestamp is cut to 24 bits. Example: 0x01020304 is written as 02 03 04, and the
-            // extension byte below as 00.
+            // The low 24 bits come first. Example: 0x01020304 is written as 02 03 04, and the
+            // extension byte below as 01.
             wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 16) & 0x0000FF));
             wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 8) & 0x0000FF));
             wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 0) & 0x0000FF));
 
             // UPPER-8 bits of the timestamp.
-            wrappedBuffer.AddByte(0);
+            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 24) & 0x0000FF));
 
             // NOTE!!  MUST BE ZERO!!!
             UInt32 ui_si = m_uiStreamId;
@@ -143,7 +143,7 @@ namespace QuaneLix.LowLevel
         /// <summary>
         /// Reads one tag starting at *puiFilePos and advances the caller's position through the
         /// pointer. An unknown type byte returns null, with the position moved past that one byte
-        /// only.
+        /// only; so does a body that cannot be read, with the position inside the tag.
         /// </summary>
         unsafe static public FlvTagBase FactoryConstructor(ForwardFileBuffer ffb, UInt32* puiFilePos)
         {
@@ -180,18 +180,18 @@ namespace QuaneLix.LowLevel
 
                 // Tag[i].Timestamp-ex
                 read_pos = *puiFilePos + 3;
-                // The extension byte is read only to step over it, so a timestamp read here never
-                // exceeds 24 bits.
+                // The extension byte holds the upper 8 bits of the timestamp.
                 byte far_8_bits_of_ACTUAL_4_byte_timestamp_value = ffb.ByteAt(read_pos++);
                 *puiFilePos = read_pos;
-                // Not used.
+                tag.m_uiTimestamp |= (UInt32)far_8_bits_of_ACTUAL_4_byte_timestamp_value << 24;
 
                 // Tag[i].StreamId
                 tag.m_uiStreamId = Module1._readUInt24(ffb, *puiFilePos);
                 *puiFilePos += 3;
 
                 // Tag[i].Body
-                tag._readTagBody(ffb, puiFilePos, uiDataSize);
+                if (!tag._readTagBody(ffb, puiFilePos, uiDataSize))
+                    tag = null;
             }
 
             return tag;

@@ -68,14 +68,23 @@ namespace QuaneLix.LowLevel
 
 
             // The header is checked first because _walkTags relies on m_uiDataOffset set by
-            // _readFileHeader.
-            if (!_readFileHeader())
+            // _readFileHeader. The file is released before any exception leaves, as the finalizer
+            // does not release it.
+            try
             {
-                throw new Exception("Invalid FLV file header.  Not recognized as an FLV file.");
+                if (!_readFileHeader())
+                {
+                    throw new Exception("Invalid FLV file header.  Not recognized as an FLV file.");
+                }
+                if (!_walkTags())
+                {
+                    throw new Exception("Invalid FLV file content.  Unreadable tag data.");
+                }
             }
-            if (!_walkTags())
+            catch
             {
-                throw new Exception("Invalid FLV file content.  Unreadable tag data.");
+                Dispose();
+                throw;
             }
 
 
