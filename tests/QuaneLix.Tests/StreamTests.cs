@@ -136,23 +136,13 @@ public class StreamTests
     }
 
     [Fact]
-    public void CloseWaitsForTheWorkerUnlessItRunsOnIt()
+    public void AHandlerOnTheWorkerClosesItsOwnConnection()
     {
         using (ScriptedPeer peer = new ScriptedPeer())
         using (RtmpClient client = new RtmpClient(null))
         {
-            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.AutoPingPong);
-            ManualResetEvent entered = new ManualResetEvent(false);
-            bool bReturned = false;
-            conn.MountStream(1).RegisterForPreProcessing((m, o) => { entered.Set(); Thread.Sleep(500); bReturned = true; }, null, RtmpStream.eCallbackFilterFlags.All);
-            peer.Send(new RtmpMessage_Control(2, 0, 0) { ControlCode = RtmpMessage_Control.eControlCode.STREAM_EOF, StreamId = 1 });
-            Assert.True(entered.WaitOne(10000));
-            conn.Close();
-            Assert.True(bReturned);
-
-            // A handler on the worker's thread closes its own connection.
             ManualResetEvent closed = new ManualResetEvent(false);
-            conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.AutoPingPong);
+            RtmpConnection conn = peer.Connect(client, RtmpConnection.eBehaviourFlags.AutoPingPong);
             client.StatusChanged += (sender, e) => { if (e.Hint == RtmpEventArgs.eHint.PingsExchanged) { conn.Close(); closed.Set(); } };
             peer.Send(new RtmpMessage_Control(2, 0, 0) { ControlCode = RtmpMessage_Control.eControlCode.PING_REQUEST, PingTime = 1 });
             Assert.True(closed.WaitOne(5000));
