@@ -2,7 +2,7 @@ using System;
 
 /***********************************************************************************************************
  *
- * Constructors of the RTMP parameters declared in Header.cs. A null label makes an unnamed value.
+ * Constructors of the RTMP parameters declared in RtmpParameter.cs. A null label makes an unnamed value.
  * 
  **********************************************************************************************************/
 
