@@ -40,9 +40,8 @@ public abstract class RtmpParameter
     public enum eAmfDataType : int
     {
         /// <summary>
-        /// Values are the marker bytes written on the wire. Subclasses write them as literal
-        /// numbers in ToBuffer (2 for CharString, 0 for Number, 9 closing an object), so
-        /// renumbering a member here does not change what is written.
+        /// Values are the marker bytes written on the wire; each subclass's ToBuffer writes its
+        /// own member, and ObjectEnd closes an object or ECMA array.
         /// </summary>
         Recordset = 14,
         Unsupported = 13,
@@ -178,7 +177,7 @@ public partial class RtmpParameter_String:RtmpParameter
         // array.
         if ( m_strLabel != null ) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        wrappedBuffer.AddByte(2);
+        wrappedBuffer.AddByte((byte)eAmfDataType.CharString);
         Globals.__LowLevel_AddString(wrappedBuffer, m_strData);
         return wrappedBuffer.GetTightBuffer(false);
     }
@@ -233,8 +232,7 @@ public partial class RtmpParameter_Number : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        Byte type = 0;
-        wrappedBuffer.AddByte(type);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Number);
         // BitConverter gives host byte order; on a little-endian host, reversing puts the most
         // significant byte first. Example: 1.0 is written after the marker as 3F F0 00 00 00 00 00
         // 00.
@@ -291,8 +289,7 @@ public partial class RtmpParameter_Boolean : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        Byte type = 1;
-        wrappedBuffer.AddByte(type);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Boolean);
         // Exactly one value byte follows the marker, 0 for false and 1 for true.
         Byte bData = (m_bData == false ? (Byte)0 : (Byte)1);
         wrappedBuffer.AddByte(bData);
@@ -337,7 +334,7 @@ public partial class RtmpParameter_Null : RtmpParameter
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
         // Null carries no value bytes; the marker alone is the whole value.
-        wrappedBuffer.AddByte(5);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Null);
 
         return wrappedBuffer.GetTightBuffer(false);
     }
@@ -377,7 +374,7 @@ public partial class RtmpParameter_Undefined : RtmpParameter
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
         // Undefined likewise carries no value bytes after its marker.
-        wrappedBuffer.AddByte(6);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Undefined);
 
         return wrappedBuffer.GetTightBuffer(false);
     }
@@ -429,7 +426,7 @@ public partial class RtmpParameter_Object : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        wrappedBuffer.AddByte(3);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Object);
 
         // An empty member list is skipped, but the end marker below is still written. An empty
         // object is therefore marker 3 followed by 00 00 09.
@@ -442,8 +439,7 @@ public partial class RtmpParameter_Object : RtmpParameter
         // End Of Object Marker
         wrappedBuffer.AddByte(0);
         wrappedBuffer.AddByte(0);
-        // 9 matches eAmfDataType.ObjectEnd.
-        wrappedBuffer.AddByte(9);
+        wrappedBuffer.AddByte((byte)eAmfDataType.ObjectEnd);
 
         return wrappedBuffer.GetTightBuffer(false);
     }
@@ -523,18 +519,18 @@ public partial class RtmpParameter_EcmaArray : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        wrappedBuffer.AddByte(8);
+        wrappedBuffer.AddByte((byte)eAmfDataType.EcmaArray);
 
         // The four-byte count is written even when HasAssociativeCount is false, as 0 in that
         // case. Either way the members follow in full and are closed by the end marker, unlike a
         // strict array.
         if (m_bHasAssociativeCount)
         {
-            wrappedBuffer.AddUInt32((UInt32)m_Parameters.Count, 4, true);
+            wrappedBuffer.AddUInt32((UInt32)m_Parameters.Count, WrappedByteArray.kSizeOf_UInt32, true);
         }
         else
         {
-            wrappedBuffer.AddUInt32(0, 4, true);
+            wrappedBuffer.AddUInt32(0, WrappedByteArray.kSizeOf_UInt32, true);
         }
 
         // Unlike the Object case, the list is serialised here even when it is empty.
@@ -543,7 +539,7 @@ public partial class RtmpParameter_EcmaArray : RtmpParameter
         // End Of Object Marker
         wrappedBuffer.AddByte(0);
         wrappedBuffer.AddByte(0);
-        wrappedBuffer.AddByte(9);
+        wrappedBuffer.AddByte((byte)eAmfDataType.ObjectEnd);
 
         return wrappedBuffer.GetTightBuffer(false);
     }
@@ -615,10 +611,10 @@ public partial class RtmpParameter_StrictArray : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        wrappedBuffer.AddByte(10);
+        wrappedBuffer.AddByte((byte)eAmfDataType.StrictArray);
         // A strict array is the marker, a four-byte element count and the elements, with no end
         // marker. The count written is always the list's own count.
-        wrappedBuffer.AddUInt32((UInt32)m_Parameters.Count, 4, true);
+        wrappedBuffer.AddUInt32((UInt32)m_Parameters.Count, WrappedByteArray.kSizeOf_UInt32, true);
         wrappedBuffer.AddBuffer(m_Parameters.ToBuffer());
 
         return wrappedBuffer.GetTightBuffer(false);
@@ -689,7 +685,7 @@ public partial class RtmpParameter_Date : RtmpParameter
         WrappedByteArray wrappedBuffer = new WrappedByteArray();
         if (m_strLabel != null) Globals.__LowLevel_AddString(wrappedBuffer, m_strLabel);
 
-        wrappedBuffer.AddByte(11);
+        wrappedBuffer.AddByte((byte)eAmfDataType.Date);
 
         // Time is written as milliseconds since 1970-01-01 00:00, as a double. DateTime
         // subtraction ignores Kind, so the stored value is taken as already on that clock.
@@ -702,7 +698,7 @@ public partial class RtmpParameter_Date : RtmpParameter
         wrappedBuffer.AddBuffer(bytes, 0, 8);
 
         // Two time-zone bytes follow, so a Date is ten bytes after its marker.
-        wrappedBuffer.AddUInt32((uint)m_wTimeZone, 2, true);
+        wrappedBuffer.AddUInt32(m_wTimeZone, WrappedByteArray.kSizeOf_UInt16, true);
 
         return wrappedBuffer.GetTightBuffer(false);
     }

@@ -39,7 +39,7 @@ namespace QuaneLix
         public override byte[] ToBuffer(uint uiChunkSize)
         {
             // Fixed 4-byte payload holding the value big-endian.
-            Byte[] ret = new Byte[4];
+            Byte[] ret = new Byte[ExpectedPayloadSize];
 
             Module1._writeUInt32(m_uiValue, ret, 0, WrappedByteArray.kSizeOf_UInt32, true);
             return _combineMessageHeaderAndPayload(ret, (uint)ret.Length, uiChunkSize);

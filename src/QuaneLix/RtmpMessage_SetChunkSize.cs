@@ -36,11 +36,11 @@ namespace QuaneLix
 
         public override byte[] ToBuffer(uint uiChunkSize)
         {
-            Byte[] bufferPayload = new Byte[4];
+            Byte[] bufferPayload = new Byte[ExpectedPayloadSize];
 
             // Writes the value as 4 bytes with the final flag set, matching the read in
             // ReadParameters so a round trip keeps the value.
-            Module1._writeUInt32(m_uiValue, bufferPayload, 0, 4, true);
+            Module1._writeUInt32(m_uiValue, bufferPayload, 0, WrappedByteArray.kSizeOf_UInt32, true);
 
             return _combineMessageHeaderAndPayload(
                 bufferPayload,
@@ -57,7 +57,7 @@ namespace QuaneLix
         internal void ReadParameters(WrappedByteArray buffer)
         {
             // Reads the first 4 bytes only; any extra payload bytes are ignored.
-            m_uiValue = buffer.GetUInt32At(0, 4, true);
+            m_uiValue = buffer.GetUInt32At(0, WrappedByteArray.kSizeOf_UInt32, true);
         }//ReadParameters
 
 

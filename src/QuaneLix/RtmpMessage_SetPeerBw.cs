@@ -43,16 +43,16 @@ namespace QuaneLix
 
         public override byte[] ToBuffer(uint uiChunkSize)
         {
-            Byte[] bufferPayload = new Byte[5];
+            Byte[] bufferPayload = new Byte[ExpectedPayloadSize];
 
-            Module1._writeUInt32(m_uiValue, bufferPayload, 0, 4, true);
+            Module1._writeUInt32(m_uiValue, bufferPayload, 0, WrappedByteArray.kSizeOf_UInt32, true);
             // The limit type goes after the value at offset 4; ReadParameters reads it back from
             // the same offset.
             bufferPayload[4] = (byte)m_limitType;
 
             return _combineMessageHeaderAndPayload(
                 bufferPayload,
-                5,
+                ExpectedPayloadSize,
                 uiChunkSize);
         }//ToBuffer
 
@@ -64,7 +64,7 @@ namespace QuaneLix
 
         internal void ReadParameters(WrappedByteArray buffer)
         {
-            m_uiValue = buffer.GetUInt32At(0, 4, true);
+            m_uiValue = buffer.GetUInt32At(0, WrappedByteArray.kSizeOf_UInt32, true);
             // The byte is cast without a range check, so values above 2 produce an enum value with
             // no name.
             m_limitType = (eLimitType)buffer.GetByteAt(4);

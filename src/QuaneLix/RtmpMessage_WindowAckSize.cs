@@ -33,13 +33,13 @@ namespace QuaneLix
 
         public override byte[] ToBuffer(uint uiChunkSize)
         {
-            Byte[] bufferPayload = new Byte[4];
+            Byte[] bufferPayload = new Byte[ExpectedPayloadSize];
 
-            Module1._writeUInt32(m_uiValue, bufferPayload, 0, 4, true);
+            Module1._writeUInt32(m_uiValue, bufferPayload, 0, WrappedByteArray.kSizeOf_UInt32, true);
 
             return _combineMessageHeaderAndPayload(
                 bufferPayload,
-                4,
+                ExpectedPayloadSize,
                 uiChunkSize);
         }//ToBuffer
 
@@ -51,7 +51,7 @@ namespace QuaneLix
 
         internal void ReadParameters(WrappedByteArray buffer)
         {
-            m_uiValue = buffer.GetUInt32At(0, 4, true);
+            m_uiValue = buffer.GetUInt32At(0, WrappedByteArray.kSizeOf_UInt32, true);
         }//ReadParameters
 
         /// <summary>

@@ -422,9 +422,8 @@ namespace QuaneLix
 
 			if( strError == null )
 			{
-				// Cutting four characters only works because every key string is exactly four
-				// long. A bare ".mp3" gives "mp3::".
-				string szCleanFileName = strFileName.Substring( 0, strFileName.Length - 4 );
+				// The extension is cut off; a bare ".mp3" gives "mp3::".
+				string szCleanFileName = strFileName.Substring( 0, strFileName.Length - szKeyString.Length );
 
 				switch( fileType )
 				{
