@@ -150,9 +150,8 @@ namespace QuaneLix.LowLevel
 
 
                 // Tag.AudioBit
-                UInt32 read_pos = *puiFilePos;
-                _setAudioBits(ffb.ByteAt(read_pos++));
-                *puiFilePos = read_pos;
+                _setAudioBits(ffb.ByteAt(*puiFilePos));
+                *puiFilePos += 1;
 
 
 
@@ -175,9 +174,8 @@ namespace QuaneLix.LowLevel
                     }
                     else
                     {
-                        read_pos = *puiFilePos;
-                        m_aacPacketType = (eAACPacketType)ffb.ByteAt(read_pos++);
-                        *puiFilePos = read_pos;
+                        m_aacPacketType = (eAACPacketType)ffb.ByteAt(*puiFilePos);
+                        *puiFilePos += 1;
 
                         uiRemainingDataSize--;
                     }
@@ -260,7 +258,6 @@ namespace QuaneLix.LowLevel
             }
 
             // Copy the payload into this object:
-            if (true)
             {
                 // The payload is copied into a new array, so later changes to the caller's buffer
                 // do not reach this tag. For an empty tag this is a zero-length array.

@@ -248,12 +248,12 @@ namespace QuaneLix.LowLevel
                 byte[] buffer = tag.ToBuffer();
                 m_ffb.Append(buffer, buffer.Length);
 
-                byte[] buffer3 = BitConverter.GetBytes(buffer.Length);
+                byte[] sizeBuffer = BitConverter.GetBytes(buffer.Length);
                 // BitConverter gives host byte order. Reversing it yields the big-endian
                 // PreviousTagSize that FLV expects after each tag, on a little-endian host.
-                Array.Reverse(buffer3);
+                Array.Reverse(sizeBuffer);
 
-                m_ffb.Append(buffer3, 4);
+                m_ffb.Append(sizeBuffer, 4);
 
                 uint uiTimestamp = tag.m_uiTimestamp;
                 // Duration keeps the largest timestamp seen, not the last one, so a tag arriving
@@ -305,14 +305,14 @@ namespace QuaneLix.LowLevel
                 // appended.
                 if (bAddEvenIfPayloadIsEmpty || tag.Payload.Length > 0)
                 {
-                    byte[] buffer2 = tag.ToBuffer();
-                    m_ffb.Append(buffer2, buffer2.Length);
+                    byte[] tagBuffer = tag.ToBuffer();
+                    m_ffb.Append(tagBuffer, tagBuffer.Length);
 
                     // and then the size as an int32
-                    byte[] buffer3 = BitConverter.GetBytes(tag.TotalSize);
-                    Array.Reverse(buffer3);
+                    byte[] sizeBuffer = BitConverter.GetBytes(tag.TotalSize);
+                    Array.Reverse(sizeBuffer);
 
-                    m_ffb.Append(buffer3, 4);
+                    m_ffb.Append(sizeBuffer, 4);
 
                     m_uiDuration_ms = Math.Max(m_uiDuration_ms, uiTimestamp);
                 }
@@ -344,14 +344,14 @@ namespace QuaneLix.LowLevel
                 tag.SetHeaderAndPayload(buffer, iBufferLength);
                 if (bAddEvenIfPayloadIsEmpty || tag.Payload.Length > 0)
                 {
-                    byte[] buffer2 = tag.ToBuffer();
-                    m_ffb.Append(buffer2, buffer2.Length);
+                    byte[] tagBuffer = tag.ToBuffer();
+                    m_ffb.Append(tagBuffer, tagBuffer.Length);
 
                     // and then the size as an int32
-                    byte[] buffer3 = BitConverter.GetBytes(tag.TotalSize);
-                    Array.Reverse(buffer3);
+                    byte[] sizeBuffer = BitConverter.GetBytes(tag.TotalSize);
+                    Array.Reverse(sizeBuffer);
 
-                    m_ffb.Append(buffer3, 4);
+                    m_ffb.Append(sizeBuffer, 4);
 
                     m_uiDuration_ms = Math.Max(m_uiDuration_ms, uiTimestamp);
                 }
@@ -406,15 +406,15 @@ namespace QuaneLix.LowLevel
                 tag.m_uiStreamId = uiStreamId;
                 tag.SetParameters(paramList);
 
-                byte[] buffer2 = tag.ToBuffer();
-                m_ffb.Append(buffer2, buffer2.Length);
+                byte[] tagBuffer = tag.ToBuffer();
+                m_ffb.Append(tagBuffer, tagBuffer.Length);
 
 
                 // and then the size as an int32
-                byte[] buffer3 = BitConverter.GetBytes(tag.TotalSize);
-                Array.Reverse(buffer3);
+                byte[] sizeBuffer = BitConverter.GetBytes(tag.TotalSize);
+                Array.Reverse(sizeBuffer);
 
-                m_ffb.Append(buffer3, 4);
+                m_ffb.Append(sizeBuffer, 4);
             }
             finally
             {
@@ -427,7 +427,7 @@ namespace QuaneLix.LowLevel
         }
 
         //-----------------------------------------------------------------
-        // The staic/constructors
+        // The static/constructors
         //-----------------------------------------------------------------
         [return: MarshalAs(UnmanagedType.U1)]
         private static bool _writeFileHeader(ForwardFileBuffer ffb, FlvFile.eDataPresentFlags DataPresentFlags)

@@ -58,10 +58,10 @@ namespace QuaneLix.LowLevel
                 Byte[] payload = new Byte[uiDataSize];
                 base.m_payloadBuffer = payload;
 
-                ffb.GetBytes(payload, (uint)*puiFilePos, (int)uiDataSize);
+                ffb.GetBytes(payload, *puiFilePos, (int)uiDataSize);
 
-                // Parse the script.
-                RtmpParameterList rpl = RtmpParameterList.ParseAmf0Buffer(m_payloadBuffer);
+                // Parse the script; only whether it parses matters here.
+                RtmpParameterList.ParseAmf0Buffer(m_payloadBuffer);
 
                 *puiFilePos += uiDataSize;
             }

@@ -97,15 +97,15 @@ namespace QuaneLix.LowLevel
             // answering true to several flags is written as the first match.
             if (IsScript)
             {
-                bTagType = 18;
+                bTagType = (byte)eType.ScriptData;
             }
             else if (IsAudio)
             {
-                bTagType = 8;
+                bTagType = (byte)eType.Audio;
             }
             else if (IsVideo)
             {
-                bTagType = 9;
+                bTagType = (byte)eType.Video;
             }
 
             wrappedBuffer.AddByte(bTagType);
@@ -117,21 +117,19 @@ namespace QuaneLix.LowLevel
             wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 8) & 0x0000FF));
             wrappedBuffer.AddByte(Convert.ToByte((uiDataSize >> 0) & 0x0000FF));
 
-            UInt32 ui_ts = m_uiTimestamp;
             // The low 24 bits come first. Example: 0x01020304 is written as 02 03 04, and the
             // extension byte below as 01.
-            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 16) & 0x0000FF));
-            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 8) & 0x0000FF));
-            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 0) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiTimestamp >> 16) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiTimestamp >> 8) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiTimestamp >> 0) & 0x0000FF));
 
             // UPPER-8 bits of the timestamp.
-            wrappedBuffer.AddByte(Convert.ToByte((ui_ts >> 24) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiTimestamp >> 24) & 0x0000FF));
 
             // NOTE!!  MUST BE ZERO!!!
-            UInt32 ui_si = m_uiStreamId;
-            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 16) & 0x0000FF));
-            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 8) & 0x0000FF));
-            wrappedBuffer.AddByte(Convert.ToByte((ui_si >> 0) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiStreamId >> 16) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiStreamId >> 8) & 0x0000FF));
+            wrappedBuffer.AddByte(Convert.ToByte((m_uiStreamId >> 0) & 0x0000FF));
 
             // Stream data.
             _writeTagBody(wrappedBuffer);
@@ -155,15 +153,15 @@ namespace QuaneLix.LowLevel
             byte tagType = ffb.ByteAt(uiStartPos++);
             *puiFilePos = uiStartPos;
 
-            if (tagType == 8)
+            if (tagType == (byte)eType.Audio)
             {
                 tag = new FlvAudioTag();
             }
-            else if (tagType == 18)
+            else if (tagType == (byte)eType.ScriptData)
             {
                 tag = new FlvScriptTag();
             }
-            else if (tagType == 9)
+            else if (tagType == (byte)eType.Video)
             {
                 tag = new FlvVideoTag();
             }
@@ -175,14 +173,13 @@ namespace QuaneLix.LowLevel
                 *puiFilePos += 3;
 
                 // Tag[i].Timestamp
-                UInt32 read_pos = *puiFilePos;
-                tag.m_uiTimestamp = Module1._readUInt24(ffb, read_pos);
+                tag.m_uiTimestamp = Module1._readUInt24(ffb, *puiFilePos);
+                *puiFilePos += 3;
 
                 // Tag[i].Timestamp-ex
-                read_pos = *puiFilePos + 3;
                 // The extension byte holds the upper 8 bits of the timestamp.
-                byte far_8_bits_of_ACTUAL_4_byte_timestamp_value = ffb.ByteAt(read_pos++);
-                *puiFilePos = read_pos;
+                byte far_8_bits_of_ACTUAL_4_byte_timestamp_value = ffb.ByteAt(*puiFilePos);
+                *puiFilePos += 1;
                 tag.m_uiTimestamp |= (UInt32)far_8_bits_of_ACTUAL_4_byte_timestamp_value << 24;
 
                 // Tag[i].StreamId

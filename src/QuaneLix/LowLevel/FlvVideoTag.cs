@@ -130,13 +130,11 @@ namespace QuaneLix.LowLevel
             {
                 sb.AppendFormat(" AVCType={0}", m_AVCType);
 
-                uint uiCompositionTime = m_uiCompositionTime;
-
-                if (0 != uiCompositionTime)
-                    sb.AppendFormat(" CompTime={0}", uiCompositionTime);
+                if (0 != m_uiCompositionTime)
+                    sb.AppendFormat(" CompTime={0}", m_uiCompositionTime);
             }
 
-            sb.AppendFormat(" Payload={1}", m_FrameType, m_payloadBuffer.Length);
+            sb.AppendFormat(" Payload={0}", m_payloadBuffer.Length);
 
             return sb.ToString();
         }
@@ -151,15 +149,10 @@ namespace QuaneLix.LowLevel
 
             uint uiPayloadLength = uiDataSize - 1;  // Remove header byte.
 
-            long xx;
-            byte b;
-
             // Each read advances *puiFilePos past the bytes it consumed, so the caller continues
             // at the byte after this tag body.
-            uint F = (uint)*puiFilePos;
-            xx = F;
-            *puiFilePos = F + 1;
-            b = ffb.ByteAt(xx);
+            byte b = ffb.ByteAt(*puiFilePos);
+            *puiFilePos += 1;
 
             {
                 // High nibble is the frame type and low nibble the codec, so 0x17 reads as
@@ -176,25 +169,22 @@ namespace QuaneLix.LowLevel
                 /*
                  * If the CODEC_ID value is 7 (AVC), the AVCPacketType field is present
                  */
-                if (7 == uiCODEC_ID)
+                if (m_Codec == FlvVideoTag.eCodec.AVC)
                 {
                     // AVCPacketType and Composition Time take 4 bytes.
                     if (uiPayloadLength < 4)
                         return false;
 
                     // AVCPacketType
-                    F = (uint)*puiFilePos;
-                    xx = F;
-                    *puiFilePos = F + 1;
-                    int AVCType = ffb.ByteAt(xx);
-                    m_AVCType = (FlvVideoTag.eAVCType)AVCType;
+                    m_AVCType = (FlvVideoTag.eAVCType)ffb.ByteAt(*puiFilePos);
+                    *puiFilePos += 1;
 
                     uiPayloadLength -= 1;
 
-                    if (1 == AVCType)
+                    if (m_AVCType == FlvVideoTag.eAVCType.NALU)
                     {
                         // AVCType 1 has Composition Time.
-                        this.m_uiCompositionTime = Module1._readUInt24(ffb, (uint)*puiFilePos);
+                        this.m_uiCompositionTime = Module1._readUInt24(ffb, *puiFilePos);
                         *puiFilePos += 3;
                         uiPayloadLength -= 3;
                     }
@@ -202,7 +192,7 @@ namespace QuaneLix.LowLevel
                     {
                         // Both branches consume the 3-byte composition time, so the payload copy
                         // below always starts 4 bytes after the codec byte.
-                        this.m_uiCompositionTime = Module1._readUInt24(ffb, (uint)*puiFilePos);
+                        this.m_uiCompositionTime = Module1._readUInt24(ffb, *puiFilePos);
                         *puiFilePos += 3;
                         uiPayloadLength -= 3;
                     }
@@ -234,13 +224,11 @@ namespace QuaneLix.LowLevel
             {
                 wrappedBuffer.AddByte((byte)m_AVCType);
 
-                uint uiCompositionTime = m_uiCompositionTime;
-
                 // Composition time is stored as 24 bits, high byte first, so 0x012345 becomes 01
                 // 23 45 and any bits above 0xFFFFFF are dropped.
-                wrappedBuffer.AddByte((byte)((uiCompositionTime >> 16) & 0xFF)); // High
-                wrappedBuffer.AddByte((byte)((uiCompositionTime >> 8) & 0xFF));
-                wrappedBuffer.AddByte((byte)((uiCompositionTime >> 0) & 0xFF)); // Low
+                wrappedBuffer.AddByte((byte)((m_uiCompositionTime >> 16) & 0xFF)); // High
+                wrappedBuffer.AddByte((byte)((m_uiCompositionTime >> 8) & 0xFF));
+                wrappedBuffer.AddByte((byte)((m_uiCompositionTime >> 0) & 0xFF)); // Low
             }
 
             wrappedBuffer.AddBuffer(this.m_payloadBuffer);
@@ -251,7 +239,7 @@ namespace QuaneLix.LowLevel
             // Header length is 1 byte without AVC. With AVC it is 2 bytes for buffers shorter than
             // 5 bytes, and 5 bytes otherwise. AVC input needs at least 2 bytes because buffer[1]
             // is read.
-            int uiHeaderLength = 1;
+            int iHeaderLength = 1;
 
             // Byte: (frame type: 4 bits ) (CODEC_ID: 4 bits)
 
@@ -270,28 +258,27 @@ namespace QuaneLix.LowLevel
                 /*
                  * If the CODEC_ID value is 7 (AVC), the AVCPacketType field is present
                  */
-                if (7 == uiCODEC_ID)
+                if (m_Codec == FlvVideoTag.eCodec.AVC)
                 {
                     // AVCPacketType
-                    int AVCType = buffer[1];
-                    m_AVCType = (FlvVideoTag.eAVCType)AVCType;
-                    uiHeaderLength = 2;
+                    m_AVCType = (FlvVideoTag.eAVCType)buffer[1];
+                    iHeaderLength = 2;
 
                     // With fewer than 5 bytes the composition time is left at its previous value.
                     if (iBufferLength >= 5)
                     {
-                        if (1 == AVCType)
+                        if (m_AVCType == FlvVideoTag.eAVCType.NALU)
                         {
                             // AVCType 1 has Composition Time.
                             this.m_uiCompositionTime = Module1._readUInt24(buffer, 2);
-                            uiHeaderLength = 5;
+                            iHeaderLength = 5;
                         }
                         else
                         {
                             // Only a NALU carries a composition time here, so other AVC types are
                             // reset to 0 even if the bytes are present.
                             this.m_uiCompositionTime = 0;
-                            uiHeaderLength = 5;
+                            iHeaderLength = 5;
                         }
                     }
                 }
@@ -299,15 +286,15 @@ namespace QuaneLix.LowLevel
 
             // An empty array rather than null keeps DataSize, ToString and the writers working
             // when nothing follows the header.
-            if (iBufferLength > uiHeaderLength)
+            if (iBufferLength > iHeaderLength)
             {
-                int tagPayloadLength = iBufferLength - uiHeaderLength;
+                int tagPayloadLength = iBufferLength - iHeaderLength;
 
                 // Copy tag-payload.
                 Byte[] payload = new Byte[tagPayloadLength];
                 base.m_payloadBuffer = payload;
 
-                Array.Copy(buffer, uiHeaderLength, payload, 0, tagPayloadLength);
+                Array.Copy(buffer, iHeaderLength, payload, 0, tagPayloadLength);
             }
             else
             {
