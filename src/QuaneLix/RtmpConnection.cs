@@ -678,10 +678,10 @@ namespace QuaneLix
                 // C1 is built in the same buffer that held C0. C0 has already been sent, so
                 // overwriting byte 0 with the timestamp does no harm. From byte 8 onward, each
                 // byte holds i mod 255; byte 300 holds 45 and byte 510 holds 0.
-                Module1._writeUInt32(uiStamp, C01, 0, 4, true);
+                Module1._writeUInt32(uiStamp, C01, 0, WrappedByteArray.kSizeOf_UInt32, true);
 
                 // Zeroes
-                Module1._writeUInt32(0, C01, 4, 4, true);
+                Module1._writeUInt32(0, C01, 4, WrappedByteArray.kSizeOf_UInt32, true);
 
                 // Any data
                 for (int i = 8; i < C1S1_LENGTH; i++)
@@ -719,7 +719,7 @@ namespace QuaneLix
                     {
                         // S1 bytes 0 to 3 hold the server time, and bytes 4 to 7 are formatted as
                         // a dotted four-part version string, for example 4.0.1.2.
-                        m_uiLastServerTime = Utility._readUInt32(S012, 0, 4, true);
+                        m_uiLastServerTime = Utility._readUInt32(S012, 0, WrappedByteArray.kSizeOf_UInt32, true);
 
                         // S1 is sent back unchanged as C2. It is the only C2 content this client
                         // produces.
@@ -755,13 +755,13 @@ namespace QuaneLix
                     if (iLen == C1S1_LENGTH)
                     {
                         // ignore first 4 bytes, should be timestamp
-                        uint uiStamp = Utility._readUInt32(S012, 0, 4, true);
+                        uint uiStamp = Utility._readUInt32(S012, 0, WrappedByteArray.kSizeOf_UInt32, true);
 
                         // ignore next timestamp, should be uiStamp
-                        uint uiStampMatch = Utility._readUInt32(S012, 4, 4, true);
+                        uint uiStampMatch = Utility._readUInt32(S012, 4, WrappedByteArray.kSizeOf_UInt32, true);
 
                         // match content next, from position 8 on
-                        if (Utility._isContentMatch(S012, C01, 8, (long)(C1S1_LENGTH)) == false)
+                        if (Utility._isContentMatch(S012, C01, 8, C1S1_LENGTH) == false)
                         {
                             strError = string.Format("Unexpected values in handshake.  S2 does not match C1.");
                         }
@@ -1190,13 +1190,13 @@ namespace QuaneLix
 
             // A literal address skips the DNS lookup. A host name is resolved, and its addresses
             // are tried in the order DNS returns them.
-            IPAddress iIpListTmp = null;
+            IPAddress ipAddress = null;
 
             // try to parse as numeric address (rather than do a dns lookup)
-            if (IPAddress.TryParse(strServer, out iIpListTmp))
+            if (IPAddress.TryParse(strServer, out ipAddress))
             {
                 ipAddresses = new IPAddress[1];
-                ipAddresses[0] = iIpListTmp;
+                ipAddresses[0] = ipAddress;
             }
             else
             {
@@ -1426,7 +1426,6 @@ namespace QuaneLix
             RtmpMessage_CommandAmf0 response;
             string strError = null;
             string strFirst;
-            Exception exResult = null;
 
             if (strError == null)
             {
@@ -1457,8 +1456,7 @@ namespace QuaneLix
                 {
                     // Timeouts and socket failures from the wait end up here and are folded into
                     // one message.
-                    exResult = ex;
-                    strError = string.Format("Failed to connect to stream application.  {0}", exResult.Message);
+                    strError = string.Format("Failed to connect to stream application.  {0}", ex.Message);
                 }
             }
 
@@ -1529,8 +1527,7 @@ namespace QuaneLix
         {
             string strError = null;
             RtmpMessage_CommandAmf0 response;
-            RtmpParameter_Number iStreamId = null;
-            Exception exProblem = null;
+            RtmpParameter_Number streamIdParam = null;
             RtmpStream stream = null;
             string res;
 
@@ -1550,15 +1547,15 @@ namespace QuaneLix
                     }
                     if (string.Compare(res, RtmpMessage.CommandResult_Result, false) == 0)
                     {
-                        iStreamId = (RtmpParameter_Number)response.Parameters[3];
+                        streamIdParam = (RtmpParameter_Number)response.Parameters[3];
 
                         // The AMF number is a double, and the cast truncates it; 1.0 becomes
                         // stream id 1.
-                        uint uiIStreamId = (uint)iStreamId.Data;
+                        uint uiStreamId = (uint)streamIdParam.Data;
 
                         // The stream is added to the list before the event fires, so the worker
                         // can already route its messages.
-                        stream = new RtmpStream(this, uiIStreamId);
+                        stream = new RtmpStream(this, uiStreamId);
 
                         // Add to our collection of open/live streams
                         lock (m_Streams) m_Streams.Add(stream);
@@ -1582,8 +1579,7 @@ namespace QuaneLix
             }
             catch (Exception ex)
             {
-                exProblem = ex;
-                strError = string.Format("Failed to create stream.  {0}", exProblem.Message);
+                strError = string.Format("Failed to create stream.  {0}", ex.Message);
             }
 
             if (strError == null)
@@ -1918,7 +1914,7 @@ namespace QuaneLix
                 try
                 {
                     // we're not really worried about what the result is here
-                    RtmpMessage_CommandAmf0 rr = SendMessageAndWaitEx(msgSubscribe, true);
+                    SendMessageAndWaitEx(msgSubscribe, true);
                 }
                 catch (Exception ex)
                 {
