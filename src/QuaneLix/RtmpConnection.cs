@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Net;
 using System.Threading;
 
@@ -482,7 +480,6 @@ namespace QuaneLix
         /// <summary>
         /// Both branches run the same _CleanUp.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool bDisposing)
         {
             if (bDisposing)
@@ -1245,7 +1242,7 @@ namespace QuaneLix
             return SendMessageAndWaitEx(msg, false);
         }
 
-        public RtmpMessage_CommandAmf0 SendMessageAndWaitEx(RtmpMessage_CommandAmf0 msg, [MarshalAs(UnmanagedType.U1)] bool bResultOrError)
+        public RtmpMessage_CommandAmf0 SendMessageAndWaitEx(RtmpMessage_CommandAmf0 msg, bool bResultOrError)
         {
             string strError;
             RtmpMessage_CommandAmf0 responseMsg = null;
@@ -1489,7 +1486,7 @@ namespace QuaneLix
                                                 string strFlashVersion,
                                                 string strSwfUrl,
                                                 string strTcUrl,
-                                                [MarshalAs(UnmanagedType.U1)] bool bFPad,
+                                                bool bFPad,
                                                 RtmpConnection.eCaps Caps,
                                                 RtmpConnection.eAudioCodec AudioCodecs,
                                                 RtmpConnection.eVideoCodec VideoCodecs,
@@ -1779,7 +1776,7 @@ namespace QuaneLix
         /// The message is sent without waiting for any reply. Failures come only from the stream's
         /// own validity check or from the send.
         /// </summary>
-        internal void PauseStream(RtmpStream stream, [MarshalAs(UnmanagedType.U1)] bool bPause, double dblTicks)
+        internal void PauseStream(RtmpStream stream, bool bPause, double dblTicks)
         {
             string strError = stream.IsValid();
 
@@ -1902,7 +1899,7 @@ namespace QuaneLix
                 throw new System.ApplicationException(strError);
         }
 
-        internal void Subscribe(RtmpStream stream, string strStream, [MarshalAs(UnmanagedType.U1)] bool bSubscribe)
+        internal void Subscribe(RtmpStream stream, string strStream, bool bSubscribe)
         {
             string strError = stream.IsValid();
 

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using QuaneLix.LowLevel;
 
 namespace QuaneLix
@@ -96,9 +95,7 @@ namespace QuaneLix
 
         public Boolean UseSmallestPossibleHeader
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return m_bUseSmallestPossibleHeader; }
-            [param: MarshalAs(UnmanagedType.U1)]
             set { m_bUseSmallestPossibleHeader = value; }
         }
 
@@ -124,67 +121,56 @@ namespace QuaneLix
 
         public virtual bool IsRaw
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsCommandAmf0
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsDataAck
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsControl
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsSetPeerBW
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsSetChunkSize
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsWindowAckSize
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsAudioData
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsMetaDataAmf0
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsVideoData
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
         public virtual bool IsAggregate
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return false; }
         }
 
@@ -260,7 +246,6 @@ namespace QuaneLix
             return (wbb.GetTightBuffer(false));
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsValidMsgType(eMsgType msgType)
         {
             // None and the values 0x0A to 0x0E are rejected.

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 
 namespace QuaneLix
 {
@@ -125,7 +124,6 @@ namespace QuaneLix
                                                                 String strFlashVersion,
                                                                 String strSwfUrl,
                                                                 String strTcUrl,
-                                                                [MarshalAs(UnmanagedType.U1)] 
                                                                 bool bFPad,
                                                                 RtmpConnection.eCaps Caps,
                                                                 RtmpConnection.eAudioCodec AudioCodecs,
@@ -241,7 +239,7 @@ namespace QuaneLix
         /// Pause, seek and deleteStream send transaction number 0 and do not consume a transaction
         /// id.
         /// </summary>
-        public static RtmpMessage_CommandAmf0 Build_NetStream_Pause(RtmpConnection conn, UInt32 uiStreamId, [MarshalAs(UnmanagedType.U1)] bool bPause, double dblTicks)
+        public static RtmpMessage_CommandAmf0 Build_NetStream_Pause(RtmpConnection conn, UInt32 uiStreamId, bool bPause, double dblTicks)
         {
             RtmpMessage_CommandAmf0 msg = new RtmpMessage_CommandAmf0(conn.GetNextAmfStreamId(), conn.Timestamp, uiStreamId);
 
@@ -332,8 +330,7 @@ namespace QuaneLix
         }
 
 
-        public static RtmpMessage_CommandAmf0 Build_NetConnection_FCSubscribe(RtmpConnection conn, uint uiStreamId, string strStream, [MarshalAs(UnmanagedType.U1)] 
-                                                                      bool bSubscribe)
+        public static RtmpMessage_CommandAmf0 Build_NetConnection_FCSubscribe(RtmpConnection conn, uint uiStreamId, string strStream, bool bSubscribe)
         {
             RtmpMessage_CommandAmf0 msg = new RtmpMessage_CommandAmf0(conn.GetNextAmfStreamId(), 0, 0);
 

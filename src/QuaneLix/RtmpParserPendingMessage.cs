@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
 
 using QuaneLix.LowLevel;
 
@@ -45,7 +43,6 @@ namespace QuaneLix
 		/// <summary>
 		/// This needs exact equality, so a buffer that grows past MsgSize never reports complete.
 		/// </summary>
-		[return: MarshalAs( UnmanagedType.U1 )]
 		public bool IsComplete() { return m_buffer.GetUsedLength() == m_uiMsgSize; }
 
 		public void Append( WrappedByteArray byteArray, uint uiStart, uint uiCount ) { m_buffer.AddBuffer( byteArray, (int)uiStart, (int)uiCount ); }
@@ -56,8 +53,7 @@ namespace QuaneLix
 
 		public void _Destructor() { }
 
-		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose( [MarshalAs( UnmanagedType.U1 )] bool disposing )
+		protected virtual void Dispose( bool disposing )
 		{
 			// The buffer is freed only through an explicit Dispose, because this class has no
 			// finalizer.

@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
 
 
 namespace QuaneLix
@@ -284,7 +282,7 @@ namespace QuaneLix
 			}
 		}
 
-		public void Pause( [MarshalAs( UnmanagedType.U1 )] bool bPause, double dblTicks )
+		public void Pause( bool bPause, double dblTicks )
 		{
 			try
 			{
@@ -339,7 +337,7 @@ namespace QuaneLix
 			}
 		}
 
-		public void Subscribe( string strStream, [MarshalAs( UnmanagedType.U1 )] bool bSubscribe )
+		public void Subscribe( string strStream, bool bSubscribe )
 		{
 			try
 			{
@@ -450,8 +448,7 @@ namespace QuaneLix
 		}
 
 
-		[HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose( [MarshalAs( UnmanagedType.U1 )] bool disposing )
+		protected virtual void Dispose( bool disposing )
 		{
 			if( disposing )
 			{

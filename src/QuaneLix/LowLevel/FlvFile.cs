@@ -3,9 +3,6 @@ using System;
 using System.Collections;
 using System.Threading;
 
-using System.Runtime.InteropServices;
-using System.Runtime.ExceptionServices;
-
 namespace QuaneLix.LowLevel
 {
     public class FlvFile :
@@ -99,9 +96,7 @@ namespace QuaneLix.LowLevel
             // at this point.
             Dispose(false);
         }
-        [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(
-            [MarshalAs(UnmanagedType.U1)] bool bCalledFromCaller)
+        protected virtual void Dispose(bool bCalledFromCaller)
         {
             // The idea here is you that you get a chance to do any cleanup IF you
             // are called from somebody who knows what can be trusted and what can't
@@ -147,7 +142,6 @@ namespace QuaneLix.LowLevel
 
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private bool _readFileHeader()
         {
             if (!m_ffb.IsASCIIStringAt(0, "FLV"))
@@ -169,7 +163,6 @@ namespace QuaneLix.LowLevel
         /// Reads every tag after the header, each followed by its 4-byte previous-tag size, and
         /// keeps the largest timestamp as the duration. False when a tag cannot be read whole.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         unsafe private bool _walkTags()
         {
             uint uiPos = _calcPositionOfFirstTag();
@@ -282,7 +275,7 @@ namespace QuaneLix.LowLevel
         //-----------------------------------------------------------------
         // append A/V
         //-----------------------------------------------------------------
-        public FlvAudioTag AddAudioTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength, [MarshalAs(UnmanagedType.U1)] bool bAddEvenIfPayloadIsEmpty)
+        public FlvAudioTag AddAudioTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength, bool bAddEvenIfPayloadIsEmpty)
         {
             FlvAudioTag tag = null;
 
@@ -324,7 +317,7 @@ namespace QuaneLix.LowLevel
 
             return (tag);
         }
-        public FlvVideoTag AddVideoTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength, [MarshalAs(UnmanagedType.U1)] bool bAddEvenIfPayloadIsEmpty)
+        public FlvVideoTag AddVideoTag(uint uiTimestamp, uint uiStreamId, byte[] buffer, int iBufferLength, bool bAddEvenIfPayloadIsEmpty)
         {
             FlvVideoTag tag = null;
 
@@ -429,7 +422,6 @@ namespace QuaneLix.LowLevel
         //-----------------------------------------------------------------
         // The static/constructors
         //-----------------------------------------------------------------
-        [return: MarshalAs(UnmanagedType.U1)]
         private static bool _writeFileHeader(ForwardFileBuffer ffb, FlvFile.eDataPresentFlags DataPresentFlags)
         {
             // The enum and header bits differ: audio maps to 0x04 and video to 0x01, so a file

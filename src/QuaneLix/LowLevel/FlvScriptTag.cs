@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace QuaneLix.LowLevel
 {
@@ -27,7 +26,6 @@ namespace QuaneLix.LowLevel
 
         public override bool IsScript
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return true; }
         }
 
@@ -45,7 +43,6 @@ namespace QuaneLix.LowLevel
             return (s);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         unsafe protected override bool _readTagBody(ForwardFileBuffer ffb, uint* puiFilePos, uint uiDataSize)
         {
             bool bResult = true;

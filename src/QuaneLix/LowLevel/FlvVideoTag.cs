@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace QuaneLix.LowLevel 
@@ -82,7 +81,6 @@ namespace QuaneLix.LowLevel
 
         public bool IsKeyframe
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return m_FrameType == FlvVideoTag.eFrameType.KeyFrame; }
         }
 
@@ -109,7 +107,6 @@ namespace QuaneLix.LowLevel
 
         public override bool IsVideo
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get { return true; }
         }
 
@@ -139,7 +136,6 @@ namespace QuaneLix.LowLevel
             return sb.ToString();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         unsafe protected override bool _readTagBody(ForwardFileBuffer ffb, uint* puiFilePos, uint uiDataSize)
         {
             // Byte: (frame type: 4 bits ) (CODEC_ID: 4 bits)
