@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-// J11: AMF0 values.
+// AMF0 values.
 public class AmfTests
 {
     private static RtmpParameterList _allTypes()

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using QuaneLix;
 using Xunit;
 
-// J1 connect, J2 connect to an application, J6 send any command.
+// Connect, connect to an application, send any command.
 [Collection("nginx")]
 public class ConnectionTests
 {

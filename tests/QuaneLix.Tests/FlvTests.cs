@@ -6,7 +6,7 @@ using QuaneLix;
 using QuaneLix.LowLevel;
 using Xunit;
 
-// J9 read an FLV, J10 write one by hand.
+// Read an FLV, write one by hand.
 public class FlvFileTests
 {
     [Fact]
@@ -69,7 +69,7 @@ public class FlvFileTests
     }
 }
 
-// J8: record a stream to FLV.
+// Record a stream to FLV.
 [Collection("nginx")]
 public class FlvRecordingTests
 {

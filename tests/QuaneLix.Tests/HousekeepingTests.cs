@@ -2,7 +2,7 @@ using System;
 using QuaneLix;
 using Xunit;
 
-// J5: connection housekeeping.
+// Connection housekeeping.
 [Collection("nginx")]
 public class HousekeepingTests
 {

@@ -3,7 +3,7 @@ using System.Linq;
 using QuaneLix;
 using Xunit;
 
-// J12: RTMP message encoding, and the parser reading back what the message classes write.
+// RTMP message encoding, and the parser reading back what the message classes write.
 public class MessageTests
 {
     [Fact]
@@ -112,7 +112,7 @@ public class MessageTests
     }
 }
 
-// J14: stream names.
+// Stream names.
 public class StreamNameTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using System.Linq;
 using QuaneLix;
 using Xunit;
 
-// J13: rebuild an MP3.
+// Rebuild an MP3.
 public class Mp3Tests
 {
     private static string _rebuild(byte[] capture, out byte[] result)

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using QuaneLix;
 using Xunit;
 
-// J3 open and play a stream, J4 control a stream.
+// Open and play a stream, control a stream.
 [Collection("nginx")]
 public class StreamTests
 {

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using QuaneLix;
 using Xunit;
 
-// J7: events for a WinForms owner.
+// Events for a WinForms owner.
 public class WinFormsTests
 {
     [Fact]
