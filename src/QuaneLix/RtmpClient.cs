@@ -103,10 +103,10 @@ namespace QuaneLix {
             // Check invoke....
             if (m_ctrlOwnerWindow != null && m_ctrlOwnerWindow.InvokeRequired) {
                 object[] args              = {this,e}              ;
-                StatusChangedEventHandlerDelegate d2 = new StatusChangedEventHandlerDelegate       (_FireMessage)          ;
+                StatusChangedEventHandlerDelegate fnFireMessage = new StatusChangedEventHandlerDelegate       (_FireMessage)          ;
                 // BeginInvoke returns at once, so the handler runs later on the owner window's
                 // thread and the caller does not wait for it.
-                m_ctrlOwnerWindow.BeginInvoke (d2, args);
+                m_ctrlOwnerWindow.BeginInvoke (fnFireMessage, args);
                 return;
             }
 

@@ -262,11 +262,11 @@ namespace QuaneLix.LowLevel
                 // The payload is copied into a new array, so later changes to the caller's buffer
                 // do not reach this tag. For an empty tag this is a zero-length array.
                 int iPayloadLength = iBufferLength - srcBufPos;
-                byte[] scaledBuffer = new byte[iPayloadLength];
-                m_payloadBuffer = scaledBuffer;
-                if (scaledBuffer.Length > 0)
+                byte[] payload = new byte[iPayloadLength];
+                m_payloadBuffer = payload;
+                if (payload.Length > 0)
                 {
-                    Array.Copy(buffer, srcBufPos, scaledBuffer, 0, iPayloadLength);
+                    Array.Copy(buffer, srcBufPos, payload, 0, iPayloadLength);
                 }
             }
         }

@@ -330,9 +330,9 @@ namespace QuaneLix.LowLevel
         private byte _getVideoBits()
         {
             // Each field is masked to 4 bits before packing, so KeyFrame with AVC produces 0x17.
-            byte bits = Convert.ToByte(((int)m_FrameType & 0x0F) << 4);
-            byte bits2 = Convert.ToByte((int)m_Codec & 0x0F);
-            return (byte)(bits2 | bits);
+            byte frameTypeBits = Convert.ToByte(((int)m_FrameType & 0x0F) << 4);
+            byte codecBits = Convert.ToByte((int)m_Codec & 0x0F);
+            return (byte)(codecBits | frameTypeBits);
         }
 
         #endregion 
